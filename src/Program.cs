@@ -145,6 +145,7 @@ namespace BleScanHelper
 
                     var chars = await service.GetCharacteristicsAsync();
                     if(chars.Status != GattCommunicationStatus.Success) {
+                        service.Dispose();
                         continue;
                     }
 
@@ -166,6 +167,7 @@ namespace BleScanHelper
                             var reader = DataReader.FromBuffer(value.Value);
                             var bytes = new byte[reader.UnconsumedBufferLength];
                             reader.ReadBytes(bytes);
+                            reader.Dispose();
                             Console.WriteLine(string.Format("        Value: {0}", BitConverter.ToString(bytes)));
                             logWriter.WriteLine(string.Format("Characteristic.Value;{0}", BitConverter.ToString(bytes)));
                         }
@@ -181,12 +183,14 @@ namespace BleScanHelper
                             }
                         }
                     }
+                    service.Dispose();
                 }
             }
             catch { }
             finally {
                 // Runs even after an early return on a failed service query or a swallowed
-                // exception, so each device's console block always ends with a blank line.
+                // exception, so each device is closed and its console block ends with a blank line.
+                device.Dispose();
                 Console.WriteLine();
             }
         }

@@ -20,7 +20,6 @@ namespace Windows.Devices.Bluetooth.Advertisement
     {
         ConnectableUndirected,
         ConnectableDirected,
-        ScannableUndirected,
         NonConnectableUndirected,
         ScanResponse
     }

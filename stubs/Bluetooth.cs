@@ -10,7 +10,6 @@ namespace Windows.Devices.Bluetooth
 {
     public enum BluetoothCacheMode
     {
-        Cached,
         Uncached
     }
 
@@ -26,7 +25,7 @@ namespace Windows.Devices.Bluetooth
         }
     }
 
-    public class BluetoothLEDevice
+    public class BluetoothLEDevice : IDisposable
     {
         GattCommunicationStatus status;
         List<GattDeviceService> services = new List<GattDeviceService>();
@@ -64,6 +63,10 @@ namespace Windows.Devices.Bluetooth
         public Task<GattDeviceServicesResult> GetGattServicesAsync()
         {
             return Task.FromResult(new GattDeviceServicesResult { Status = status, Services = services });
+        }
+
+        public void Dispose()
+        {
         }
     }
 

@@ -11,8 +11,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     {
         Success,
         Unreachable,
-        ProtocolError,
-        AccessDenied
+        ProtocolError
     }
 
     [Flags]
@@ -45,7 +44,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         public IBuffer Value { get; set; }
     }
 
-    public class GattDeviceService
+    public class GattDeviceService : IDisposable
     {
         internal List<GattCharacteristic> characteristics = new List<GattCharacteristic>();
 
@@ -55,6 +54,10 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         public Task<GattCharacteristicsResult> GetCharacteristicsAsync()
         {
             return Task.FromResult(new GattCharacteristicsResult { Status = GattCommunicationStatus.Success, Characteristics = characteristics });
+        }
+
+        public void Dispose()
+        {
         }
     }
 
@@ -67,7 +70,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         public Guid Uuid { get; set; }
         public GattCharacteristicProperties CharacteristicProperties { get; set; }
 
-        // The stand-in keeps no cache, so either mode reads the device's value.
+        // No cache here: either mode reads the device's value.
         public Task<GattReadResult> ReadValueAsync(BluetoothCacheMode cacheMode)
         {
             var readable = CharacteristicProperties.HasFlag(GattCharacteristicProperties.Read);

@@ -7,7 +7,7 @@ namespace BleScanHelper.Tests
 {
     public class ProgramTests
     {
-        // Runs the program's entry point for a two-second scan on a stand-in file of these records.
+        // Runs the program for a two-second scan on a stand-in file of these records.
         static (string[] Log, string Console) Run(string enumerate, params string[] records)
         {
             var folder = Directory.CreateTempSubdirectory().FullName;
