@@ -53,7 +53,6 @@ namespace BleScanHelper
             // Disposing the writer flushes the buffered lines to the file. Without it the log
             // could be left incomplete, because nothing else flushes it.
             program.logWriter.Dispose();
-            program = null;
         }
 
         async static Task GetAdapterInfoAsync(Program program)
@@ -74,7 +73,7 @@ namespace BleScanHelper
 
         void OnAdvertisementReceived(BluetoothLEAdvertisementWatcher watcher, BluetoothLEAdvertisementReceivedEventArgs eventArgs)
         {
-            Console.WriteLine(string.Format("Advertisement:"));
+            Console.WriteLine("Advertisement:");
             Console.WriteLine(string.Format("  Address: {0}", eventArgs.BluetoothAddress.ToString("X12")));
             Console.WriteLine(string.Format("  Type: {0}", eventArgs.AdvertisementType));
             Console.WriteLine(string.Format("  LocalName: {0}", eventArgs.Advertisement.LocalName));
@@ -115,7 +114,7 @@ namespace BleScanHelper
                 logWriter.WriteLine(string.Format("Device.DataSection;{0};{1}", section.DataType.ToString("X2"), BitConverter.ToString(bytes)));
             }
 
-            if (enumServices == true) {
+            if (enumServices) {
                 // Blocks the watcher's event thread until this device's enumeration finishes, so
                 // the advertisements that come in meanwhile are handled only after it returns, and
                 // the output of one device is not interleaved with another's.
