@@ -122,9 +122,9 @@ namespace BleScanHelper
             }
         }
 
-        async Task EnumAsync(UInt64 BluetoothAddress)
+        async Task EnumAsync(UInt64 bluetoothAddress)
         {
-            var device = await BluetoothLEDevice.FromBluetoothAddressAsync(BluetoothAddress);
+            var device = await BluetoothLEDevice.FromBluetoothAddressAsync(bluetoothAddress);
             // The address may not resolve to a device, for example when it is out of range. In
             // that case nothing is printed, not even the trailing blank line.
             if (device == null) {
